@@ -65,7 +65,7 @@ namespace renmeVio.logic
         }
 
         /// <summary>
-        /// The tables have no keys or constraints. Duplicate checks are done by the SELECT COUNT
+        /// The work tables have no keys or constraints. Duplicate checks are done by the SELECT COUNT
         /// queries in the import code.
         /// </summary>
         public static void CreateDatabaseAndTables(string connectionString)
@@ -173,6 +173,155 @@ namespace renmeVio.logic
                 CREATE INDEX studentAns_000 ON 生徒解答(生徒ID);
                 CREATE INDEX studentAns_001 ON 生徒解答(設問ID);
                 CREATE INDEX studentAns_003 ON 生徒解答(対象書籍);
+                ";
+                using (var command = new SQLiteCommand(sql, connection))
+                {
+                    command.ExecuteNonQuery();
+                }
+
+                // 大項目マスタ・小項目マスタ テーブルの構築（書籍のマスタデータのため作業テーブルと違い削除しない）
+                sql = $@"
+                CREATE TABLE IF NOT EXISTS 大項目マスタ
+                (
+                    対象書籍 TEXT
+                    ,大項目コード TEXT
+                    ,大項目名称 TEXT
+                    ,PRIMARY KEY (対象書籍, 大項目コード)
+                );
+                CREATE TABLE IF NOT EXISTS 小項目マスタ
+                (
+                    対象書籍 TEXT
+                    ,大項目コード TEXT
+                    ,小項目コード TEXT
+                    ,小項目名称 TEXT
+                    ,基本応用ラベル TEXT
+                    ,解説文 TEXT
+                    ,PRIMARY KEY (対象書籍, 大項目コード, 小項目コード)
+                );
+                ";
+                using (var command = new SQLiteCommand(sql, connection))
+                {
+                    command.ExecuteNonQuery();
+                }
+
+                // レポート用ビューの構築（提出済の生徒(ステータス=1)とその解答のみを集計する）
+                sql = $@"
+                -- 正答率の10点刻みの得点範囲ごとの人数（人数0の範囲も出力）
+                CREATE VIEW IF NOT EXISTS VIEW_01校内度数分布 AS
+                WITH RECURSIVE 得点帯(帯) AS
+                (
+                    SELECT 0
+                    UNION ALL
+                    SELECT 帯 + 1 FROM 得点帯 WHERE 帯 < 9
+                )
+                SELECT
+                    CASE WHEN 帯 = 9 THEN '90-100' ELSE (帯 * 10) || '-' || (帯 * 10 + 9) END 得点範囲
+                    ,(SELECT COUNT(*) FROM 生徒 s WHERE s.ステータス=1 AND MIN(CAST(s.正答率 / 10 AS INTEGER), 9)=帯) 人数
+                FROM 得点帯
+                ORDER BY 帯;
+
+                CREATE VIEW IF NOT EXISTS VIEW_02項目別正答率_全校 AS
+                SELECT
+                    sk.大項目コード
+                    ,m.大項目名称
+                    ,SUM(sk.採点) 全校得点数
+                    ,COUNT(*) 全校回答数
+                    ,ROUND(CAST(SUM(sk.採点) AS REAL) * 100 / COUNT(*), 2) 全校正答率
+                FROM 生徒解答 sk
+                LEFT JOIN 大項目マスタ m ON m.対象書籍=sk.対象書籍 AND m.大項目コード=sk.大項目コード
+                WHERE sk.生徒ID IN (SELECT 生徒ID FROM 生徒 WHERE ステータス=1)
+                GROUP BY sk.大項目コード
+                ORDER BY sk.大項目コード;
+
+                CREATE VIEW IF NOT EXISTS VIEW_02項目別正答率_クラス別 AS
+                SELECT
+                    sk.クラスID
+                    ,sk.大項目コード
+                    ,m.大項目名称
+                    ,SUM(sk.採点) クラス得点数
+                    ,COUNT(*) クラス回答数
+                    ,ROUND(CAST(SUM(sk.採点) AS REAL) * 100 / COUNT(*), 2) クラス正答率
+                FROM 生徒解答 sk
+                LEFT JOIN 大項目マスタ m ON m.対象書籍=sk.対象書籍 AND m.大項目コード=sk.大項目コード
+                WHERE sk.生徒ID IN (SELECT 生徒ID FROM 生徒 WHERE ステータス=1)
+                GROUP BY sk.クラスID, sk.大項目コード
+                ORDER BY sk.クラスID, sk.大項目コード;
+
+                -- 設問ごとの選択肢別の解答人数
+                CREATE VIEW IF NOT EXISTS VIEW_03文法問題別正答率_全校 AS
+                SELECT
+                    q.問題番号Q2
+                    ,q.問題正答位置
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=1 THEN 1 END) 選択肢別人数1
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=2 THEN 1 END) 選択肢別人数2
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=3 THEN 1 END) 選択肢別人数3
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=4 THEN 1 END) 選択肢別人数4
+                    ,m.大項目名称
+                    ,n.小項目名称
+                    ,n.基本応用ラベル
+                    ,n.解説文
+                FROM 設問 q
+                LEFT JOIN 生徒解答 sk ON sk.設問ID=q.設問ID AND sk.生徒ID IN (SELECT 生徒ID FROM 生徒 WHERE ステータス=1)
+                LEFT JOIN 大項目マスタ m ON m.対象書籍=q.対象書籍 AND m.大項目コード=q.大項目コード
+                LEFT JOIN 小項目マスタ n ON n.対象書籍=q.対象書籍 AND n.大項目コード=q.大項目コード AND n.小項目コード=q.小項目コード
+                GROUP BY q.設問ID
+                ORDER BY q.問題番号Q2;
+
+                CREATE VIEW IF NOT EXISTS VIEW_03文法問題別正答率_クラス別 AS
+                SELECT
+                    h.クラス
+                    ,q.問題番号Q2
+                    ,q.問題正答位置
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=1 THEN 1 END) 選択肢別人数1
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=2 THEN 1 END) 選択肢別人数2
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=3 THEN 1 END) 選択肢別人数3
+                    ,COUNT(CASE WHEN sk.解答選択肢位置=4 THEN 1 END) 選択肢別人数4
+                    ,m.大項目名称
+                    ,n.小項目名称
+                    ,n.基本応用ラベル
+                    ,n.解説文
+                FROM 設問 q
+                INNER JOIN ヘッダ h ON h.ヘッダID=q.ヘッダID
+                LEFT JOIN 生徒解答 sk ON sk.設問ID=q.設問ID AND sk.クラスID=h.クラスID AND sk.生徒ID IN (SELECT 生徒ID FROM 生徒 WHERE ステータス=1)
+                LEFT JOIN 大項目マスタ m ON m.対象書籍=q.対象書籍 AND m.大項目コード=q.大項目コード
+                LEFT JOIN 小項目マスタ n ON n.対象書籍=q.対象書籍 AND n.大項目コード=q.大項目コード AND n.小項目コード=q.小項目コード
+                GROUP BY h.クラスID, q.設問ID
+                ORDER BY h.クラス, q.問題番号Q2;
+
+                CREATE VIEW IF NOT EXISTS VIEW_05学籍番号順スコア AS
+                SELECT 学籍番号, 生徒名, 正答数, 正答率
+                FROM 生徒
+                WHERE ステータス=1;
+
+                CREATE VIEW IF NOT EXISTS VIEW_07生徒向け成績表 AS
+                SELECT
+                    sk.生徒ID
+                    ,q.問題番号Q2
+                    ,sk.解答選択肢位置
+                    ,sk.採点
+                    ,m.大項目名称
+                    ,n.小項目名称
+                    ,n.基本応用ラベル
+                    ,n.解説文
+                FROM 生徒解答 sk
+                INNER JOIN 設問 q ON q.設問ID=sk.設問ID
+                LEFT JOIN 大項目マスタ m ON m.対象書籍=q.対象書籍 AND m.大項目コード=q.大項目コード
+                LEFT JOIN 小項目マスタ n ON n.対象書籍=q.対象書籍 AND n.大項目コード=q.大項目コード AND n.小項目コード=q.小項目コード
+                WHERE sk.生徒ID IN (SELECT 生徒ID FROM 生徒 WHERE ステータス=1)
+                ORDER BY sk.生徒ID, q.問題番号Q2;
+
+                -- 生徒の大項目別正答率と全校正答率
+                CREATE VIEW IF NOT EXISTS VIEW_07生徒向け成績表_グラフデータ AS
+                SELECT
+                    sk.生徒ID
+                    ,z.大項目名称
+                    ,ROUND(CAST(SUM(sk.採点) AS REAL) * 100 / COUNT(*), 2) 正答率
+                    ,z.全校正答率
+                FROM 生徒解答 sk
+                INNER JOIN VIEW_02項目別正答率_全校 z ON z.大項目コード=sk.大項目コード
+                WHERE sk.生徒ID IN (SELECT 生徒ID FROM 生徒 WHERE ステータス=1)
+                GROUP BY sk.生徒ID, sk.大項目コード
+                ORDER BY sk.生徒ID, sk.大項目コード;
                 ";
                 using (var command = new SQLiteCommand(sql, connection))
                 {
