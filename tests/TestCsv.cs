@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using Xunit;
 
-// 生徒別レポートの進捗表示とレポート作成は静的な状態を持つため、テストは順番に実行する
+// 先生向けレポートは静的な状態を持つため、テストは順番に実行する
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace renmeVio.Tests
