@@ -63,16 +63,7 @@ namespace renmeVio
 
             try
             {
-                // CSVの取込
-                LogCsvToSQLiteConverter.DropWorkTables(connectionString);
-                LogCsvToSQLiteConverter.CreateDatabaseAndTables(connectionString);
-                string[] csvFiles = Directory.GetFiles(csvFolder, "*.csv");
-                Array.Sort(csvFiles, StringComparer.Ordinal);
-                foreach (string csvFile in csvFiles)
-                {
-                    LogCsvToSQLiteConverter.ImportCsvToDatabase(csvFile, connectionString);
-                }
-                LogCsvToSQLiteConverter.UpdateTables(connectionString);
+                ImportCsvFolder(csvFolder, connectionString);
 
                 // レポート作成（先生向けは6段階、生徒向けは生徒ごとに1段階を追加する）
                 progressBar.Value = 0;
@@ -86,6 +77,20 @@ namespace renmeVio
                 return ex.Message;
             }
             return "レポートの作成が完了しました。";
+        }
+
+        /// <summary>作業テーブルを作り直し、フォルダ内のCSVをファイル名順に取り込む</summary>
+        internal static void ImportCsvFolder(string csvFolder, string connectionString)
+        {
+            LogCsvToSQLiteConverter.DropWorkTables(connectionString);
+            LogCsvToSQLiteConverter.CreateDatabaseAndTables(connectionString);
+            string[] csvFiles = Directory.GetFiles(csvFolder, "*.csv");
+            Array.Sort(csvFiles, StringComparer.Ordinal);
+            foreach (string csvFile in csvFiles)
+            {
+                LogCsvToSQLiteConverter.ImportCsvToDatabase(csvFile, connectionString);
+            }
+            LogCsvToSQLiteConverter.UpdateTables(connectionString);
         }
     }
 }

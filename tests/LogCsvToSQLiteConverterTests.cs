@@ -19,18 +19,6 @@ namespace renmeVio.Tests
             }
         }
 
-        /// <summary>メイン画面と同じ順にCSVを取り込む</summary>
-        internal static void Import(string connectionString, string csvFolder)
-        {
-            LogCsvToSQLiteConverter.DropWorkTables(connectionString);
-            LogCsvToSQLiteConverter.CreateDatabaseAndTables(connectionString);
-            foreach (string csvFile in Directory.GetFiles(csvFolder, "*.csv"))
-            {
-                LogCsvToSQLiteConverter.ImportCsvToDatabase(csvFile, connectionString);
-            }
-            LogCsvToSQLiteConverter.UpdateTables(connectionString);
-        }
-
         [Fact]
         public void ImportsTwoClassesOfOneTest()
         {
@@ -38,7 +26,7 @@ namespace renmeVio.Tests
             TestCsv.WriteTwoClasses(folder);
             string connectionString = "Data Source=" + Path.Combine(folder, "test.db");
 
-            Import(connectionString, folder);
+            MainForm.ImportCsvFolder(folder, connectionString);
 
             Assert.Equal("2", Scalar(connectionString, "SELECT count(*) FROM ヘッダ"));
             Assert.Equal("1", Scalar(connectionString, "SELECT count(distinct ヘッダID) FROM ヘッダ"));

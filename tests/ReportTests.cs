@@ -13,11 +13,11 @@ namespace renmeVio.Tests
         private readonly string folder = TestCsv.NewFolder();
         private string connectionString => "Data Source=" + Path.Combine(folder, "test.db");
 
-        /// <summary>2クラス分のCSVをメイン画面と同じ順に取り込み、マスタを登録する（大項目02の名称はなし）</summary>
+        /// <summary>2クラス分のCSVをメイン画面の取込で取り込み、マスタを登録する（大項目02の名称はなし）</summary>
         private void ImportWithMasters()
         {
             TestCsv.WriteTwoClasses(folder);
-            LogCsvToSQLiteConverterTests.Import(connectionString, folder);
+            MainForm.ImportCsvFolder(folder, connectionString);
             Insert("大項目マスタ", "総合英語05", "01", "動詞");
             Insert("小項目マスタ", "総合英語05", "01", "02", "be動詞", "基本", "主語が複数なら are");
         }
@@ -142,14 +142,13 @@ namespace renmeVio.Tests
         [Fact]
         public void TeacherReportRefusesNoDataAndTwoBooks()
         {
-            LogCsvToSQLiteConverter.DropWorkTables(connectionString);
-            LogCsvToSQLiteConverter.CreateDatabaseAndTables(connectionString);
+            MainForm.ImportCsvFolder(folder, connectionString);
             var ex = Assert.Throws<TestLogReportException>(() => reportGenerateForTeacher.doGenerate(new ProgressBar { Maximum = 6 }, folder, connectionString));
             Assert.Equal("処理対象のデータが存在しません。", ex.Message);
 
             TestCsv.Write(Path.Combine(folder, "a.csv"), "1組", "総合英語", "020102", "S101,1001,青木,2026/7/2 10:00,提出済,2,〇,went,×,is,〇,at");
             TestCsv.Write(Path.Combine(folder, "b.csv"), "1組", "英文法", "020102", "S101,1001,青木,2026/7/2 10:00,提出済,2,〇,went,×,is,〇,at");
-            LogCsvToSQLiteConverterTests.Import(connectionString, folder);
+            MainForm.ImportCsvFolder(folder, connectionString);
             ex = Assert.Throws<TestLogReportException>(() => reportGenerateForTeacher.doGenerate(new ProgressBar { Maximum = 6 }, folder, connectionString));
             Assert.StartsWith("入力データにおいて、複数の書籍のテストが検出されました。", ex.Message);
         }
