@@ -94,9 +94,9 @@ namespace renmeVio.logic
                     ,配信登録者 TEXT
                      ,CreateDatetime TEXT
                 );
-                CREATE INDEX header_000 ON ヘッダ(ヘッダID);
-                CREATE INDEX header_001 ON ヘッダ(クラスID);
-                CREATE INDEX header_002 ON ヘッダ(対象書籍);
+                CREATE INDEX IF NOT EXISTS header_000 ON ヘッダ(ヘッダID);
+                CREATE INDEX IF NOT EXISTS header_001 ON ヘッダ(クラスID);
+                CREATE INDEX IF NOT EXISTS header_002 ON ヘッダ(対象書籍);
                 ";
                 using (var command = new SQLiteCommand(sql, connection))
                 {
@@ -121,12 +121,12 @@ namespace renmeVio.logic
                     ,問題正答位置 INTEGER
                     ,CreateDatetime TEXT
                 );
-                CREATE INDEX question_000 ON 設問(設問ID);
-                CREATE INDEX question_001 ON 設問(ヘッダID);
-                CREATE INDEX question_002 ON 設問(対象書籍);
-                CREATE INDEX question_003 ON 設問(問題番号Q2);
-                CREATE INDEX question_004 ON 設問(大項目コード);
-                CREATE INDEX question_005 ON 設問(小項目コード);
+                CREATE INDEX IF NOT EXISTS question_000 ON 設問(設問ID);
+                CREATE INDEX IF NOT EXISTS question_001 ON 設問(ヘッダID);
+                CREATE INDEX IF NOT EXISTS question_002 ON 設問(対象書籍);
+                CREATE INDEX IF NOT EXISTS question_003 ON 設問(問題番号Q2);
+                CREATE INDEX IF NOT EXISTS question_004 ON 設問(大項目コード);
+                CREATE INDEX IF NOT EXISTS question_005 ON 設問(小項目コード);
                 ";
                 using (var command = new SQLiteCommand(sql, connection))
                 {
@@ -148,8 +148,8 @@ namespace renmeVio.logic
                     ,正答率 REAL
                     ,CreateDatetime TEXT
                 );
-                CREATE INDEX student_000 ON 生徒(生徒ID);
-                CREATE INDEX student_002 ON 生徒(クラスID);
+                CREATE INDEX IF NOT EXISTS student_000 ON 生徒(生徒ID);
+                CREATE INDEX IF NOT EXISTS student_002 ON 生徒(クラスID);
                 ";
                 using (var command = new SQLiteCommand(sql, connection))
                 {
@@ -170,9 +170,9 @@ namespace renmeVio.logic
                     ,解答選択肢位置 INTEGER
                     ,CreateDatetime TEXT
                 );
-                CREATE INDEX studentAns_000 ON 生徒解答(生徒ID);
-                CREATE INDEX studentAns_001 ON 生徒解答(設問ID);
-                CREATE INDEX studentAns_003 ON 生徒解答(対象書籍);
+                CREATE INDEX IF NOT EXISTS studentAns_000 ON 生徒解答(生徒ID);
+                CREATE INDEX IF NOT EXISTS studentAns_001 ON 生徒解答(設問ID);
+                CREATE INDEX IF NOT EXISTS studentAns_003 ON 生徒解答(対象書籍);
                 ";
                 using (var command = new SQLiteCommand(sql, connection))
                 {
@@ -429,6 +429,7 @@ namespace renmeVio.logic
             selectCommand.Parameters.AddWithValue("@クラスID", class_Id);
             // SQLite returns COUNT(*) as a 64-bit integer, hence the cast to long.
             var exists = (long)selectCommand.ExecuteScalar() > 0;
+            selectCommand.Dispose();
 
             // A class already present keeps its first header row. Re-importing the same test and
             // class leaves the header untouched.
@@ -451,6 +452,10 @@ namespace renmeVio.logic
                     if (int.TryParse(Regex.Replace(headerData[6], @"問$", ""), out int testCount))
                     {
                         insertCommand.Parameters.AddWithValue("@出題数", testCount);
+                    }
+                    else
+                    {
+                        insertCommand.Parameters.AddWithValue("@出題数", DBNull.Value); // 数値でない場合はNULL
                     }
 
                     insertCommand.Parameters.AddWithValue("@クラス", headerData[8]);
@@ -491,6 +496,7 @@ namespace renmeVio.logic
                 var selectCommand = new SQLiteCommand("SELECT COUNT(*) FROM 設問 WHERE 設問ID = @設問ID", connection);
                 selectCommand.Parameters.AddWithValue("@設問ID", questionId);
                 var exists = (long)selectCommand.ExecuteScalar();
+                selectCommand.Dispose();
 
                 // Added before the existence check, so questions already stored still get a slot.
                 // The slot order has to match the order of answer columns in student rows. The

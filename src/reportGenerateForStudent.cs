@@ -27,7 +27,7 @@ namespace renmeVio.logic
                     ,s.生徒名
                     ,COALESCE(s.正答率, 0) 正答率
                     ,h.テスト名
-                    ,h.クラスID
+                    ,s.クラスID
                     ,date(h.配信開始日時, 'unixepoch') 配信開始日時
                     from
                     生徒 s
@@ -73,9 +73,10 @@ namespace renmeVio.logic
                         //全校順位 学年順位
                         int i_全校順位 = 0;
                         string studentId = readerStudentList["生徒ID"].ToString();
-                        // RANK gives equal 正答率 the same place, e.g. 80, 80, 70 rank 1, 1, 3. If no
-                        // row matches the student, i_全校順位 stays 0.
-                        using (SQLiteCommand commandGenericInfo = new SQLiteCommand("select 生徒ID,順位 from (select 生徒ID,RANK() OVER (ORDER BY 正答率 DESC) 順位 from 生徒) where 生徒ID=@studentId;", dbConnection))
+                        // RANK gives equal 正答率 the same place, e.g. 80, 80, 70 rank 1, 1, 3. Only
+                        // submitted students are ranked, as in the averages above. If no row
+                        // matches the student, i_全校順位 stays 0.
+                        using (SQLiteCommand commandGenericInfo = new SQLiteCommand("select 生徒ID,順位 from (select 生徒ID,RANK() OVER (ORDER BY 正答率 DESC) 順位 from 生徒 where ステータス=1) where 生徒ID=@studentId;", dbConnection))
                         {
                             commandGenericInfo.Parameters.AddWithValue("@studentId", studentId);
                             using (SQLiteDataReader readerGenericInfo = commandGenericInfo.ExecuteReader())
@@ -90,9 +91,9 @@ namespace renmeVio.logic
                         //クラス順位 クラス順位
                         int i_クラス順位 = 0;
                         studentId = readerStudentList["生徒ID"].ToString();
-                        // Filtering by class inside the subquery makes the rank count only
-                        // classmates. If no row matches, i_クラス順位 stays 0.
-                        using (SQLiteCommand commandGenericInfo = new SQLiteCommand("select 生徒ID,順位 from (select 生徒ID,RANK() OVER (ORDER BY 正答率 DESC) 順位 from 生徒 where クラスID=@classId) where 生徒ID=@studentId;", dbConnection))
+                        // Filtering by status and class inside the subquery makes the rank count
+                        // only submitted classmates. If no row matches, i_クラス順位 stays 0.
+                        using (SQLiteCommand commandGenericInfo = new SQLiteCommand("select 生徒ID,順位 from (select 生徒ID,RANK() OVER (ORDER BY 正答率 DESC) 順位 from 生徒 where ステータス=1 and クラスID=@classId) where 生徒ID=@studentId;", dbConnection))
                         {
                             commandGenericInfo.Parameters.AddWithValue("@classId", classId);
                             commandGenericInfo.Parameters.AddWithValue("@studentId", studentId);
@@ -189,7 +190,7 @@ namespace renmeVio.logic
                         }
 
                         //ファイル書き込み
-                        using (FileStream file = new FileStream(path, FileMode.Open, FileAccess.Write))
+                        using (FileStream file = new FileStream(path, FileMode.Create, FileAccess.Write))
                         {
                             hssfworkbook.Write(file, false);
                         }

@@ -139,7 +139,7 @@ namespace renmeVio.logic
                 }
             }
             //ファイル書き込み
-            using (FileStream file = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write))
+            using (FileStream file = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write))
             {
                 hssfworkbook.Write(file, false);
             }
@@ -186,7 +186,7 @@ namespace renmeVio.logic
                 }
             }
             //ファイル書き込み
-            using (FileStream file = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write))
+            using (FileStream file = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write))
             {
                 hssfworkbook.Write(file, false);
             }
@@ -214,10 +214,13 @@ namespace renmeVio.logic
                         sheetCount++;
                         string classId = readerHeader["クラスID"].ToString();
                         // There is one template sheet per class, numbered in ヘッダ order by クラス: the
-                        // first class fills _class01 and the tenth fills _class10. GetSheet
-                        // returns null when the template has fewer of these sheets than there are
-                        // classes.
+                        // first class fills _class01 and the tenth fills _class10. Classes beyond
+                        // the template's last sheet get no sheet of their own.
                         ISheet sheet = hssfworkbook.GetSheet("2_文法項目別正答率_class" + sheetCount.ToString("D2")); //例.2_文法項目別正答率_class01
+                        if (sheet == null)
+                        {
+                            break;
+                        }
 
                         //文法項目別正答率 クラス別シートを表示
                         int index = hssfworkbook.GetSheetIndex(sheet);
@@ -260,7 +263,7 @@ namespace renmeVio.logic
             }
                 
             //ファイル書き込み
-            using (FileStream file = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write))
+            using (FileStream file = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write))
             {
                 hssfworkbook.Write(file, false);
             }
@@ -306,7 +309,7 @@ namespace renmeVio.logic
             }
 
             //ファイル書き込み
-            using (FileStream file = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write)){
+            using (FileStream file = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write)){
                 hssfworkbook.Write(file, false);
             }
         }
@@ -349,7 +352,7 @@ namespace renmeVio.logic
             }
 
             //ファイル書き込み
-            using (FileStream file = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write)){
+            using (FileStream file = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write)){
                 hssfworkbook.Write(file, false);
             }
         }
@@ -390,7 +393,7 @@ namespace renmeVio.logic
             }
 
             //ファイル書き込み
-            using (FileStream file = new FileStream(destinationFilePath, FileMode.Open, FileAccess.Write)){
+            using (FileStream file = new FileStream(destinationFilePath, FileMode.Create, FileAccess.Write)){
                 hssfworkbook.Write(file, false);
             }
         }

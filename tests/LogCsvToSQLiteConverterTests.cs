@@ -27,6 +27,8 @@ namespace renmeVio.Tests
             string connectionString = "Data Source=" + Path.Combine(folder, "test.db");
 
             MainForm.ImportCsvFolder(folder, connectionString);
+            // 作成済みのテーブルとインデックスがあっても作成処理は失敗しない
+            LogCsvToSQLiteConverter.CreateDatabaseAndTables(connectionString);
 
             Assert.Equal("2", Scalar(connectionString, "SELECT count(*) FROM ヘッダ"));
             Assert.Equal("1", Scalar(connectionString, "SELECT count(distinct ヘッダID) FROM ヘッダ"));
@@ -35,7 +37,7 @@ namespace renmeVio.Tests
             Assert.Equal("3", Scalar(connectionString, "SELECT count(*) FROM 設問"));
             Assert.Equal("02|01|02|2|総合英語05|語順, 並べ替え",
                 Scalar(connectionString, "SELECT 問題番号Q2||'|'||大項目コード||'|'||小項目コード||'|'||問題正答位置||'|'||対象書籍||'|'||問題文Q1文字列 FROM 設問 WHERE 問題番号Q2='02'"));
-            Assert.Equal("1|66.67,1|100.0,0|0.0,1|33.33,1|66.67",
+            Assert.Equal("1|66.67,1|100.0,0|100.0,1|33.33,1|66.67",
                 Scalar(connectionString, "SELECT group_concat(ステータス||'|'||正答率, ',') FROM (SELECT * FROM 生徒 ORDER BY 生徒コード)"));
             Assert.Equal("0|2|02|総合英語05",
                 Scalar(connectionString, "SELECT sk.採点||'|'||sk.解答選択肢位置||'|'||sk.大項目コード||'|'||sk.対象書籍 FROM 生徒解答 sk JOIN 生徒 s ON s.生徒ID=sk.生徒ID JOIN 設問 q ON q.設問ID=sk.設問ID WHERE s.生徒コード='S203' AND q.問題番号Q2='03'"));
@@ -55,6 +57,20 @@ namespace renmeVio.Tests
 
             Assert.Equal("問題番号Q2のメタデータ桁数が6桁ではありません。", ex.Message);
             Assert.Equal("0", Scalar(connectionString, "SELECT (SELECT count(*) FROM ヘッダ)+(SELECT count(*) FROM 設問)+(SELECT count(*) FROM 生徒)"));
+        }
+
+        [Fact]
+        public void QuestionCountThatIsNotANumberIsStoredAsNull()
+        {
+            string folder = TestCsv.NewFolder();
+            string connectionString = "Data Source=" + Path.Combine(folder, "test.db");
+            string csvFile = Path.Combine(folder, "a.csv");
+            TestCsv.Write(csvFile, "1組", "総合英語", "020102", "S101,1001,青木,2026/7/2 10:00,提出済,2,〇,went,×,is,〇,at");
+            File.WriteAllText(csvFile, File.ReadAllText(csvFile).Replace("出題数,3問", "出題数,"));
+
+            MainForm.ImportCsvFolder(folder, connectionString);
+
+            Assert.Equal("1|1", Scalar(connectionString, "SELECT (SELECT count(*) FROM ヘッダ WHERE 出題数 IS NULL)||'|'||(SELECT count(*) FROM 生徒 WHERE 正答率 IS NULL)"));
         }
 
         [Fact]

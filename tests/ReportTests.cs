@@ -120,7 +120,7 @@ namespace renmeVio.Tests
             Assert.Equal(4, Directory.GetFiles(folder, "S*.xls").Length);
             Assert.False(File.Exists(Path.Combine(folder, "S201_2001_S201.xls")));
 
-            // 1組の青木：問2のみ誤答、全校2位（100, 66.67, 66.67, 33.33）、クラス2位
+            // 1組の青木：問2のみ誤答、未提出者を除いて全校2位（100, 66.67, 66.67, 33.33）、クラス2位
             var workbook = Open(Path.Combine(folder, "S101_1001_S101.xls"));
             var sheet = workbook.GetSheet("成績表");
             Assert.Equal("2026-07-01", Cell(sheet, 0, 2).StringCellValue);
@@ -137,6 +137,51 @@ namespace renmeVio.Tests
             Assert.Equal("動詞", Cell(data, 1, 0).StringCellValue);
             Assert.Equal(new double[] { 50, 62.5, 100, 75 }, new[] { Cell(data, 1, 1).NumericCellValue, Cell(data, 1, 2).NumericCellValue, Cell(data, 2, 1).NumericCellValue, Cell(data, 2, 2).NumericCellValue });
             Assert.Null(data.GetRow(3));
+
+            // 2組の小川：未提出者を除いてクラス1位
+            Assert.Equal(1, Cell(Open(Path.Combine(folder, "S203_2003_S203.xls")).GetSheet("成績表"), 4, 5).NumericCellValue);
+        }
+
+        [Fact]
+        public void StudentReportIsCutToTheWrittenWorkbook()
+        {
+            ImportWithMasters();
+            // 表計算ソフトで保存し直したテンプレート（NPOIで書き直すと元のファイルより小さくなる）
+            Directory.CreateDirectory(Path.Combine(folder, "resource"));
+            File.Copy("st_template_resaved.xls", Path.Combine(folder, "resource", "st_template.xls"));
+            string currentDirectory = Directory.GetCurrentDirectory();
+            Directory.SetCurrentDirectory(folder);
+            try
+            {
+                reportGenerateForStudent.doGenerate(new ProgressBar(), folder, connectionString);
+            }
+            finally
+            {
+                Directory.SetCurrentDirectory(currentDirectory);
+            }
+
+            // 全問正解の伊藤のブックはテンプレートより小さく、ファイルはその長さで終わる
+            string path = Path.Combine(folder, "S102_1002_S102.xls");
+            var written = new MemoryStream();
+            Open(path).Write(written, false);
+            Assert.Equal(written.Length, new FileInfo(path).Length);
+        }
+
+        [Fact]
+        public void TeacherReportWithMoreClassesThanClassSheets()
+        {
+            // テンプレートのクラス別シートは10クラス分
+            for (int i = 1; i <= 11; i++)
+            {
+                TestCsv.Write(Path.Combine(folder, i + ".csv"), i.ToString("D2") + "組", "総合英語", "020102", "S" + i + ",1" + i + ",青木,2026/7/2 10:00,提出済,2,〇,went,×,is,〇,at");
+            }
+            MainForm.ImportCsvFolder(folder, connectionString);
+
+            reportGenerateForTeacher.doGenerate(new ProgressBar { Maximum = 6 }, folder, connectionString);
+
+            var workbook = Open(Path.Combine(folder, "先生向けレポート.xls"));
+            Assert.Equal("10組", Cell(workbook.GetSheet("2_文法項目別正答率_class10"), 0, 1).StringCellValue);
+            Assert.Equal("11組", Cell(workbook.GetSheet("4_文法問題別クラス正答率"), 31, 0).StringCellValue);
         }
 
         [Fact]

@@ -47,14 +47,14 @@ namespace renmeVio.Tests
             File.WriteAllText(path, header + "\n" + string.Join("\n", students) + "\n");
         }
 
-        /// <summary>1組と2組の2クラス分のCSVを書く。2組の2001は未提出</summary>
+        /// <summary>1組と2組の2クラス分のCSVを書く。2組の2001は全問正解のまま未提出</summary>
         internal static void WriteTwoClasses(string folder)
         {
             Write(Path.Combine(folder, "class1.csv"), "1組", "総合英語", "020102",
                 "S101,1001,青木,2026/7/2 10:00,提出済,2,〇,went,×,is,〇,at",
                 "S102,1002,伊藤,2026/7/2 10:05,提出済,3,〇,went,〇,are,〇,at");
             Write(Path.Combine(folder, "class2.csv"), "2組", "総合英語", "020102",
-                "S201,2001,上田,,未提出,0,×,,×,,×,",
+                "S201,2001,上田,,未提出,3,〇,went,〇,are,〇,at",
                 "S202,2002,江藤,2026/7/3 11:00,提出済,1,×,go,×,am,〇,at",
                 "S203,2003,小川,2026/7/3 11:30,提出済,2,〇,went,〇,are,×,on");
         }
