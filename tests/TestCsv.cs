@@ -12,7 +12,7 @@ namespace renmeVio.Tests
     {
         internal static string NewFolder()
         {
-            string folder = Path.Combine(Path.GetTempPath(), "renmeVioTest_" + Guid.NewGuid().ToString("N"));
+            string folder = Path.Combine(Path.GetFullPath(Path.GetTempPath()), "renmeVioTest_" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
         }
