@@ -485,10 +485,7 @@ namespace renmeVio.logic
             // value. Row 0's length sets how many questions there are.
             for (int i = 6; i < questionLines[0].Count; i += 2)
             {
-                string headerFString = questionLines[0][i]; // 問題文Q1文字列
-                string headerSNumString = questionLines[1][i]; // 問題文Q2文字列
-                string headerTString = questionLines[2][i]; // クラス内正答率
-                string headerFourthString = questionLines[3][i];
+                string classCorrectRate = questionLines[2][i]; // クラス内正答率
 
                 string questionId = GenerateHash(new string[] { headerId, questionLines[0][i], questionLines[1][i] });
 
@@ -532,7 +529,7 @@ namespace renmeVio.logic
                             throw new TestLogReportException("問題番号Q2のメタデータ桁数が6桁ではありません。");
                         }
                         insertCommand.Parameters.AddWithValue("@問題文Q2文字列", questionLines[1][i + 1]);
-                        insertCommand.Parameters.AddWithValue("@クラス内正答率", headerTString);
+                        insertCommand.Parameters.AddWithValue("@クラス内正答率", classCorrectRate);
                         insertCommand.Parameters.AddWithValue("@問題選択肢文字列", questionLines[2][i + 1]);
                         insertCommand.Parameters.AddWithValue("@問題正答文字列", questionLines[3][i + 1]);
                         // Position is 1-based within the "／"-separated choices, or -1 when the
