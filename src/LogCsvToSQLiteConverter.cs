@@ -385,8 +385,8 @@ namespace renmeVio.logic
                         string headerId = GenerateHash(new string[] { headerData[3], headerData[4] });
                         // The class ID adds the class column (slot 8) to the header ID inputs.
                         // Rows for one class share it across tables.
-                        string class_id = GenerateHash(new string[] { headerData[3], headerData[4], headerData[8] });
-                        ProcessHeader(headerId, class_id, headerData, connection);
+                        string classId = GenerateHash(new string[] { headerData[3], headerData[4], headerData[8] });
+                        ProcessHeader(headerId, classId, headerData, connection);
 
                         // 設問
                         List<List<string>> questionLines = new List<List<string>>();
@@ -410,10 +410,10 @@ namespace renmeVio.logic
                             var parts = logic.CsvLineParser.MakeArrayFromCsvLine(line);
 
                             // 生徒テーブルの更新
-                            ProcessStudent(class_id, parts, connection);
+                            ProcessStudent(classId, parts, connection);
 
                             // 生徒解答テーブルの更新
-                            ProcessStudentAnswer(class_id, questionOrdDict, parts, connection);
+                            ProcessStudentAnswer(classId, questionOrdDict, parts, connection);
                         }
                     }
 
@@ -422,11 +422,11 @@ namespace renmeVio.logic
             }
         }
 
-        private static string[] ProcessHeader(string headerId, string class_Id, string[] headerData, SQLiteConnection connection)
+        private static string[] ProcessHeader(string headerId, string classId, string[] headerData, SQLiteConnection connection)
         {
             // クエリ組み立て
             var selectCommand = new SQLiteCommand("SELECT COUNT(*) FROM ヘッダ WHERE クラスID = @クラスID", connection);
-            selectCommand.Parameters.AddWithValue("@クラスID", class_Id);
+            selectCommand.Parameters.AddWithValue("@クラスID", classId);
             // SQLite returns COUNT(*) as a 64-bit integer, hence the cast to long.
             var exists = (long)selectCommand.ExecuteScalar() > 0;
             selectCommand.Dispose();
@@ -442,7 +442,7 @@ namespace renmeVio.logic
                 using (var insertCommand = new SQLiteCommand(insertSql, connection))
                 {
                     insertCommand.Parameters.AddWithValue("@ヘッダID", headerId);
-                    insertCommand.Parameters.AddWithValue("@クラスID", class_Id);
+                    insertCommand.Parameters.AddWithValue("@クラスID", classId);
                     insertCommand.Parameters.AddWithValue("@タイトル行", headerData[0]);
                     insertCommand.Parameters.AddWithValue("@出力日時", headerData[1]);
                     insertCommand.Parameters.AddWithValue("@テスト名", headerData[3]);
