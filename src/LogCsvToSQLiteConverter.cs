@@ -534,7 +534,7 @@ namespace renmeVio.logic
                         insertCommand.Parameters.AddWithValue("@問題正答文字列", questionLines[3][i + 1]);
                         // Position is 1-based within the "／"-separated choices, or -1 when the
                         // correct answer is not among them.
-                        insertCommand.Parameters.AddWithValue("問題正答位置", GetSelectionPosition(questionLines[2][i + 1], questionLines[3][i + 1]));
+                        insertCommand.Parameters.AddWithValue("@問題正答位置", GetSelectionPosition(questionLines[2][i + 1], questionLines[3][i + 1]));
 
 
                         insertCommand.Parameters.AddWithValue("@CreateDatetime", DateTime.Now);
