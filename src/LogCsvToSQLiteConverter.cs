@@ -516,13 +516,13 @@ namespace renmeVio.logic
                         // "【010203】" gives ["01","02","03"], which become question number 01,
                         // major code 02 and minor code 03. Any other pair count throws and rolls
                         // back the whole file.
-                        var charList = ExtractNumberStrings(questionLines[1][i + 1]);
-                        // charList.Countが3（メタデータが6桁）の場合登録する
-                        if (charList.Count == 3)
+                        var metadataCodes = ExtractNumberStrings(questionLines[1][i + 1]);
+                        // metadataCodes.Countが3（メタデータが6桁）の場合登録する
+                        if (metadataCodes.Count == 3)
                         {
-                            insertCommand.Parameters.AddWithValue("@問題番号Q2", charList[0]);
-                            insertCommand.Parameters.AddWithValue("@大項目コード", charList[1]);
-                            insertCommand.Parameters.AddWithValue("@小項目コード", charList[2]);
+                            insertCommand.Parameters.AddWithValue("@問題番号Q2", metadataCodes[0]);
+                            insertCommand.Parameters.AddWithValue("@大項目コード", metadataCodes[1]);
+                            insertCommand.Parameters.AddWithValue("@小項目コード", metadataCodes[2]);
                         }
                         else
                         {
