@@ -651,8 +651,7 @@ namespace renmeVio.logic
                 string numberStr = match.Groups[1].Value;
                 for (int i = 0; i < numberStr.Length; i += 2)
                 {
-                    string splitNumber = numberStr.Substring(i, 2);
-                    result.Add(splitNumber);
+                    result.Add(numberStr.Substring(i, 2));
                 }
             }
 
@@ -683,12 +682,10 @@ namespace renmeVio.logic
         public static string GetNormalizedDate(string strSource)
         {
             string pattern = @"^(\d{4})/(\d{1,2})/(\d{1,2}).*$";
-            string result = Regex.Replace(strSource, pattern, m =>
+            return Regex.Replace(strSource, pattern, m =>
             {
                 return $"{m.Groups[1].Value}-{m.Groups[2].Value.PadLeft(2, '0')}-{m.Groups[3].Value.PadLeft(2, '0')} 00:00:00";
             });
-
-            return result;
         }
 
         /// <summary> 要素が登録された順序を管理する辞書クラス </summary>
