@@ -33,15 +33,15 @@ namespace renmeVio.logic
                 //入力データが単一のテストかどうか
                 using (SQLiteCommand command = new SQLiteCommand("SELECT count(distinct ヘッダID) FROM ヘッダ; ", dbConnection))
                 {
-                    int tmp = System.Convert.ToInt32(command.ExecuteScalar());
+                    int headerIdCount = System.Convert.ToInt32(command.ExecuteScalar());
 
                     // Exactly one distinct ヘッダID is required. Several ヘッダ rows sharing one ID, as
                     // read one per class in createreport02ByClass, still pass.
-                    if (tmp <= 0)
+                    if (headerIdCount <= 0)
                     {
                         throw new TestLogReportException("処理対象のデータが存在しません。");
                     }
-                    else if (tmp > 1)
+                    else if (headerIdCount > 1)
                     {
                         throw new TestLogReportException("入力データにおいて、複数の書籍のテストが検出されました。\n入力データは同一のテスト対象書籍にしてください。");
                     }
