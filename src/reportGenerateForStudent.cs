@@ -141,22 +141,22 @@ namespace renmeVio.logic
                         sheet.GetRow(4).GetCell(5).SetCellValue(i_クラス順位);
 
                         studentId = readerStudentList["生徒ID"].ToString();
-                        using (SQLiteCommand commandfalseWrongQ2 = new SQLiteCommand("SELECT 生徒ID, 問題番号Q2, 解答選択肢位置, 採点, 大項目名称, 小項目名称, 基本応用ラベル, 解説文 FROM VIEW_07生徒向け成績表 WHERE 生徒ID = @studentId AND 採点=0", dbConnection))
+                        using (SQLiteCommand commandWrongAnswers = new SQLiteCommand("SELECT 生徒ID, 問題番号Q2, 解答選択肢位置, 採点, 大項目名称, 小項目名称, 基本応用ラベル, 解説文 FROM VIEW_07生徒向け成績表 WHERE 生徒ID = @studentId AND 採点=0", dbConnection))
                         {
-                            commandfalseWrongQ2.Parameters.AddWithValue("@studentId", studentId);
-                            using (SQLiteDataReader readerfalseWrongQ2 = commandfalseWrongQ2.ExecuteReader())
+                            commandWrongAnswers.Parameters.AddWithValue("@studentId", studentId);
+                            using (SQLiteDataReader readerWrongAnswers = commandWrongAnswers.ExecuteReader())
                             {
                                 // Only missed questions (採点=0) are listed, from row 27 downward.
                                 // The template rows above keep their layout.
                                 int rowIdx = 27;
-                                while (readerfalseWrongQ2.Read())
+                                while (readerWrongAnswers.Read())
                                 {
                                     IRow row = sheet.GetRow(rowIdx) ?? sheet.CreateRow(rowIdx);
-                                    row.CreateCell(1).SetCellValue(readerfalseWrongQ2["問題番号Q2"].ToString());
-                                    row.CreateCell(2).SetCellValue(readerfalseWrongQ2["大項目名称"].ToString());
-                                    row.CreateCell(3).SetCellValue(readerfalseWrongQ2["小項目名称"].ToString());
-                                    row.CreateCell(4).SetCellValue(readerfalseWrongQ2["基本応用ラベル"].ToString());
-                                    row.CreateCell(5).SetCellValue(readerfalseWrongQ2["解説文"].ToString());
+                                    row.CreateCell(1).SetCellValue(readerWrongAnswers["問題番号Q2"].ToString());
+                                    row.CreateCell(2).SetCellValue(readerWrongAnswers["大項目名称"].ToString());
+                                    row.CreateCell(3).SetCellValue(readerWrongAnswers["小項目名称"].ToString());
+                                    row.CreateCell(4).SetCellValue(readerWrongAnswers["基本応用ラベル"].ToString());
+                                    row.CreateCell(5).SetCellValue(readerWrongAnswers["解説文"].ToString());
 
                                     rowIdx++;
                                     Application.DoEvents();
